@@ -14,7 +14,7 @@ public interface ISelroRoEventStore
 
     Result TryAppendEventBatch(
         EventTableId tableId,
-        ReadOnlySpan<ValueTuple<long, ImmutableArray<LorrovexCellValue>>> rows);
+        ReadOnlySpan<(long TimestampUnixNanos, ImmutableArray<LorrovexCellValue> Cells)> rows);
 
     Result<IReadOnlyList<WideEventRecord>> TryQueryEvents(EventTableId tableId, long fromInclusive, long toExclusive, int limit);
 

@@ -105,7 +105,7 @@ public static class SelroRoLiveDatabaseFactory
                     walPath,
                     engine,
                     options.ActivePartitionBudgetBytes ?? 32 * 1024 * 1024,
-                    options.ActivePartitionWindowNanos ?? int.MaxValue,
+                    options.ActivePartitionWindowNanos ?? long.MaxValue,
                     options.DurableFlush,
                     options.SeriesKeyCacheBudgetBytes ?? TimeColumnarStore.DefaultSeriesKeyCacheBudgetBytes,
                     objects,
