@@ -1,9 +1,6 @@
 using System.Text;
-using System.Text.RegularExpressions;
-using LorrovexWire;
 using LorrovexWire.IO;
 using Robotico.Result;
-using SelroRo.Backup;
 
 namespace SelroRo.Storage;
 
