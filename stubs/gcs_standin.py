@@ -66,8 +66,6 @@ class Handler(BaseHTTPRequestHandler):
                     return self.fail(404, "No such object: %s/%s" % (bucket, name))
                 if self.command == "GET" and query.get("alt") == "media":
                     return self.reply(200, objects[name], "application/octet-stream")
-                if self.command == "GET":
-                    return self.reply(200, meta(bucket, name, objects[name]))
                 if self.command == "DELETE":
                     del objects[name]
                     return self.reply(204)

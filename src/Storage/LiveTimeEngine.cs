@@ -90,7 +90,8 @@ internal sealed class LiveTimeEngine
     /// <summary>Keeps timestamp order; a sample goes after those with an equal timestamp, so arrival order holds.</summary>
     public void AddSample(SeriesId id, SamplePoint sample)
     {
-        List<SamplePoint> rows = Ensure(_activeSamples, id.Value);
+        EnsureActive(id);
+        List<SamplePoint> rows = _activeSamples[id.Value];
         int at = rows.Count;
         while (at > 0 && rows[at - 1].TimestampUnixNanos > sample.TimestampUnixNanos)
         {
@@ -197,9 +198,6 @@ internal sealed class LiveTimeEngine
             LorrovexCellKind.Int64 => sizeof(long),
             _ => 1L,
         });
-
-    private static List<T> Ensure<T>(Dictionary<ulong, List<T>> map, ulong key) =>
-        map.TryGetValue(key, out List<T>? list) ? list : map[key] = [];
 
     private sealed class EventTable(EventTableId id, EventTableSchema schema)
     {

@@ -4,8 +4,8 @@ using Robotico.Result;
 namespace SelroRo.Storage;
 
 /// <summary>
-/// A sealed segment: the segment file holds the header (kind, owner, row count, min and max timestamp,
-/// granule count) and granule i, in the file named with ".g" + i, holds up to GranuleRows rows.
+/// A sealed segment: the segment file holds the header (its catalog entry: kind, owner, row count, min and
+/// max timestamp, granule count) and granule i, in the file named with ".g" + i, holds up to GranuleRows rows.
 /// </summary>
 internal static class SegmentFileSet
 {
@@ -47,15 +47,7 @@ internal static class SegmentFileSet
             }));
         }
 
-        files.WriteAllBytesAtomic(path, TimeFileFrame.Encode(SegmentMagic, Version, w =>
-        {
-            w.Write((byte)entry.Kind);
-            w.Write(entry.Owner);
-            w.Write(entry.RowCount);
-            w.Write(entry.MinTimestamp);
-            w.Write(entry.MaxTimestamp);
-            w.Write(entry.GranuleCount);
-        }));
+        files.WriteAllBytesAtomic(path, TimeFileFrame.Encode(SegmentMagic, Version, w => TimePrimaryCodec.WriteEntry(w, entry)));
         written.Add(path);
         return written;
     }
@@ -117,14 +109,6 @@ internal static class SegmentFileSet
             return Result.Error<int>(err!);
         }
 
-        return TimeFileFrame.TryDecode(bytes, SegmentMagic, Version, "Segment", r =>
-        {
-            r.ReadByte();
-            r.ReadUInt64();
-            r.ReadInt64();
-            r.ReadInt64();
-            r.ReadInt64();
-            return r.ReadInt32();
-        });
+        return TimeFileFrame.TryDecode(bytes, SegmentMagic, Version, "Segment", r => TimePrimaryCodec.ReadEntry(r).GranuleCount);
     }
 }

@@ -8,29 +8,19 @@ namespace SelroRo.Storage;
 /// <summary>The sealed side of the store: reading, changing, sealing and tiering segments.</summary>
 internal sealed partial class TimeColumnarStore
 {
-    private Result<List<SamplePoint>> Samples(SeriesId id, int limit, long fromInclusive, long toExclusive, bool includeMax = false)
-    {
-        if (limit < 1)
-        {
-            return Result.Error<List<SamplePoint>>(TimeErrors.Argument("Query limit must be > 0."));
-        }
-
-        if (!Engine.IsRegistered(id))
-        {
-            return Result.Error<List<SamplePoint>>(TimeErrors.NotFound($"Series {id.Value} is not registered."));
-        }
-
-        return !includeMax && fromInclusive >= toExclusive
-            ? Result.Success(new List<SamplePoint>())
-            : Collect(
+    private Result<List<SamplePoint>> Samples(SeriesId id, int limit, long fromInclusive, long toExclusive, bool includeMax = false) =>
+        Engine.IsRegistered(id)
+            ? Collect(
                 TimeSegmentKind.Samples,
                 id.Value,
+                limit,
                 fromInclusive,
-                includeMax ? toExclusive : toExclusive - 1,
+                toExclusive,
+                includeMax,
                 s => s.Samples!,
                 Engine.ActiveSamples.GetValueOrDefault(id.Value) ?? [],
-                p => p.TimestampUnixNanos);
-    }
+                p => p.TimestampUnixNanos)
+            : Result.Error<List<SamplePoint>>(TimeErrors.NotFound($"Series {id.Value} is not registered."));
 
     /// <summary>A field ordinal, when given, must name a string field of the table.</summary>
     private Result<List<WideEventRecord>> Events(
@@ -41,11 +31,6 @@ internal sealed partial class TimeColumnarStore
         long toExclusive,
         bool includeMax = false)
     {
-        if (limit < 1)
-        {
-            return Result.Error<List<WideEventRecord>>(TimeErrors.Argument("Query limit must be > 0."));
-        }
-
         EventTableSchema? schema = Engine.TryGetEventSchema(tableId);
         if (schema is null)
         {
@@ -57,29 +42,45 @@ internal sealed partial class TimeColumnarStore
             return Result.Error<List<WideEventRecord>>(TimeErrors.Argument($"Field {fieldOrdinal} of {schema.TableName} is not a string field."));
         }
 
-        return !includeMax && fromInclusive >= toExclusive
-            ? Result.Success(new List<WideEventRecord>())
-            : Collect(
-                TimeSegmentKind.Events,
-                tableId.Value,
-                fromInclusive,
-                includeMax ? toExclusive : toExclusive - 1,
-                s => s.Events!,
-                Engine.ActiveEvents(tableId),
-                e => e.TimestampUnixNanos);
+        return Collect(
+            TimeSegmentKind.Events,
+            tableId.Value,
+            limit,
+            fromInclusive,
+            toExclusive,
+            includeMax,
+            s => s.Events!,
+            Engine.ActiveEvents(tableId),
+            e => e.TimestampUnixNanos);
     }
 
-    /// <summary>Rows of the owner's segments, in catalog order, then the active rows, within [from, last].</summary>
+    /// <summary>
+    /// Rows of the owner's segments, in catalog order, then the active rows, within [from, to), or [from, to]
+    /// when includeMax is set so that long.MaxValue can be reached.
+    /// </summary>
     private Result<List<T>> Collect<T>(
         TimeSegmentKind kind,
         ulong owner,
+        int limit,
         long from,
-        long last,
+        long to,
+        bool includeMax,
         Func<Segment, List<T>> rowsOf,
         IEnumerable<T> active,
         Func<T, long> timestamp)
     {
+        if (limit < 1)
+        {
+            return Result.Error<List<T>>(TimeErrors.Argument("Query limit must be > 0."));
+        }
+
         List<T> all = [];
+        if (!includeMax && from >= to)
+        {
+            return Result.Success(all);
+        }
+
+        long last = includeMax ? to : to - 1;
         foreach (Segment segment in Catalog(kind).Where(s => s.Entry.Owner == owner && s.Entry.MaxTimestamp >= from && s.Entry.MinTimestamp <= last))
         {
             if (!Rows(segment).IsSuccess(out Segment? rows, out var err))

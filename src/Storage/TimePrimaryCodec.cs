@@ -73,14 +73,7 @@ internal static class TimePrimaryCodec
             w.Write(state.Segments.Count);
             foreach (TimeSegmentEntry segment in state.Segments)
             {
-                w.Write(segment.FileName);
-                w.Write((byte)segment.Kind);
-                w.Write(segment.Owner);
-                w.Write(segment.MinTimestamp);
-                w.Write(segment.MaxTimestamp);
-                w.Write(segment.RowCount);
-                w.Write(segment.GranuleCount);
-                w.Write(segment.InObjectTier);
+                WriteEntry(w, segment);
             }
         });
 
@@ -100,17 +93,7 @@ internal static class TimePrimaryCodec
             List<TimeSegmentEntry> segments = [];
             for (int n = r.ReadInt32(); n > 0; n--)
             {
-                segments.Add(new TimeSegmentEntry
-                {
-                    FileName = r.ReadString(),
-                    Kind = (TimeSegmentKind)r.ReadByte(),
-                    Owner = r.ReadUInt64(),
-                    MinTimestamp = r.ReadInt64(),
-                    MaxTimestamp = r.ReadInt64(),
-                    RowCount = r.ReadInt64(),
-                    GranuleCount = r.ReadInt32(),
-                    InObjectTier = r.ReadBoolean(),
-                });
+                segments.Add(ReadEntry(r));
             }
 
             return new TimePrimaryState
@@ -123,4 +106,29 @@ internal static class TimePrimaryCodec
                 Segments = segments,
             };
         });
+
+    /// <summary>A catalog entry; a segment file's header is the same record.</summary>
+    public static void WriteEntry(BinaryWriter w, TimeSegmentEntry segment)
+    {
+        w.Write(segment.FileName);
+        w.Write((byte)segment.Kind);
+        w.Write(segment.Owner);
+        w.Write(segment.MinTimestamp);
+        w.Write(segment.MaxTimestamp);
+        w.Write(segment.RowCount);
+        w.Write(segment.GranuleCount);
+        w.Write(segment.InObjectTier);
+    }
+
+    public static TimeSegmentEntry ReadEntry(BinaryReader r) => new()
+    {
+        FileName = r.ReadString(),
+        Kind = (TimeSegmentKind)r.ReadByte(),
+        Owner = r.ReadUInt64(),
+        MinTimestamp = r.ReadInt64(),
+        MaxTimestamp = r.ReadInt64(),
+        RowCount = r.ReadInt64(),
+        GranuleCount = r.ReadInt32(),
+        InObjectTier = r.ReadBoolean(),
+    };
 }
