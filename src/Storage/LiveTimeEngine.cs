@@ -10,7 +10,7 @@ namespace SelroRo.Storage;
 /// </summary>
 internal sealed class LiveTimeEngine
 {
-    private const int SampleBytes = sizeof(long) + sizeof(double);
+    public const int SampleBytes = sizeof(long) + sizeof(double);
 
     private readonly Dictionary<SeriesKey, SeriesId> _seriesByKey = [];
     private readonly SortedDictionary<ulong, SeriesKey> _seriesById = [];

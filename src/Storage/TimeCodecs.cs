@@ -133,6 +133,15 @@ internal static class TimeRecordCodec
         return Result.Success();
     }
 
+    /// <summary>A sample row: timestamp, then value.</summary>
+    public static void WriteSample(BinaryWriter writer, SamplePoint sample)
+    {
+        writer.Write(sample.TimestampUnixNanos);
+        writer.Write(sample.Value);
+    }
+
+    public static SamplePoint ReadSample(BinaryReader reader) => new(reader.ReadInt64(), reader.ReadDouble());
+
     /// <summary>Cells carry no kind byte: the schema's field kinds say how each is written.</summary>
     public static void WriteEvent(BinaryWriter writer, WideEventRecord row)
     {

@@ -20,7 +20,7 @@ internal sealed partial class TimeColumnarStore
                 s => s.Samples!,
                 Engine.ActiveSamples.GetValueOrDefault(id.Value) ?? [],
                 p => p.TimestampUnixNanos)
-            : Result.Error<List<SamplePoint>>(TimeErrors.NotFound($"Series {id.Value} is not registered."));
+            : Result.Error<List<SamplePoint>>(Unregistered(id));
 
     /// <summary>A field ordinal, when given, must name a string field of the table.</summary>
     private Result<List<WideEventRecord>> Events(
@@ -121,7 +121,7 @@ internal sealed partial class TimeColumnarStore
         IError? err;
         if (segment.Entry.Kind == TimeSegmentKind.Samples)
         {
-            Result<List<SamplePoint>> samples = SegmentFileSet.Read(load, name, r => new SamplePoint(r.ReadInt64(), r.ReadDouble()));
+            Result<List<SamplePoint>> samples = SegmentFileSet.Read(load, name, TimeRecordCodec.ReadSample);
             samples.IsSuccess(out segment.Samples, out err);
         }
         else
@@ -177,8 +177,7 @@ internal sealed partial class TimeColumnarStore
             segment.Samples = rows.Samples;
             segment.Events = rows.Events;
             segment.Changed = true;
-            List<long> stamps = segment.Samples?.Select(p => p.TimestampUnixNanos).ToList() ??
-                                segment.Events!.Select(e => e.TimestampUnixNanos).ToList();
+            List<long> stamps = segment.Stamps.ToList();
             segment.Entry.RowCount = stamps.Count;
             if (stamps.Count == 0)
             {
@@ -219,22 +218,13 @@ internal sealed partial class TimeColumnarStore
             }
 
             List<Segment> changed = _segments.Where(s => s.Changed).ToList();
-            sealing.AddRange(changed.Select(s => NewSegment(
-                s.Entry.Kind,
-                s.Entry.Owner,
-                s.Samples?.Select(p => p.TimestampUnixNanos) ?? s.Events!.Select(e => e.TimestampUnixNanos),
-                s.Samples,
-                s.Events)));
+            sealing.AddRange(changed.Select(s => NewSegment(s.Entry.Kind, s.Entry.Owner, s.Stamps, s.Samples, s.Events)));
 
             foreach (Segment segment in sealing)
             {
                 string path = LocalPath(segment.Entry.FileName);
                 List<string> written = segment.Samples is not null
-                    ? SegmentFileSet.Write(_files, path, segment.Entry, segment.Samples, (w, p) =>
-                    {
-                        w.Write(p.TimestampUnixNanos);
-                        w.Write(p.Value);
-                    })
+                    ? SegmentFileSet.Write(_files, path, segment.Entry, segment.Samples, TimeRecordCodec.WriteSample)
                     : SegmentFileSet.Write(_files, path, segment.Entry, segment.Events!, TimeRecordCodec.WriteEvent);
                 foreach (string file in written)
                 {
@@ -389,6 +379,10 @@ internal sealed partial class TimeColumnarStore
         public List<WideEventRecord>? Events;
 
         public bool Changed;
+
+        /// <summary>Timestamps of the resident rows.</summary>
+        public IEnumerable<long> Stamps =>
+            Samples?.Select(p => p.TimestampUnixNanos) ?? Events!.Select(e => e.TimestampUnixNanos);
     }
 
     private sealed class Pin(TimeColumnarStore store, string fileName) : IDisposable

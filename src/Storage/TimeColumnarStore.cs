@@ -1,6 +1,7 @@
 using System.Text;
 using LorrovexWire.IO;
 using Robotico.Result;
+using Robotico.Result.Errors;
 
 namespace SelroRo.Storage;
 
@@ -16,8 +17,6 @@ internal sealed partial class TimeColumnarStore : IDisposable
 
     /// <summary>0 leaves every segment local.</summary>
     public const long DefaultLocalHotWindowNanos = 0;
-
-    private const int SampleBytes = sizeof(long) + sizeof(double);
 
     private readonly IFileAccessPort _files;
     private readonly string _primaryPath;
@@ -80,7 +79,7 @@ internal sealed partial class TimeColumnarStore : IDisposable
     public int ResidentSealedEventCount => _segments.Sum(s => s.Events?.Count ?? 0);
 
     public long ResidentPayloadBytes =>
-        (long)ResidentSealedSampleCount * SampleBytes +
+        (long)ResidentSealedSampleCount * LiveTimeEngine.SampleBytes +
         _segments.Sum(s => s.Events?.Sum(LiveTimeEngine.EstimateBytes) ?? 0);
 
     /// <summary>
@@ -120,7 +119,7 @@ internal sealed partial class TimeColumnarStore : IDisposable
         created = false;
         if (!Engine.IsRegistered(id))
         {
-            return Result.Error(TimeErrors.NotFound($"Series {id.Value} is not registered."));
+            return Result.Error(Unregistered(id));
         }
 
         created = Engine.EnsureActive(id);
@@ -229,7 +228,7 @@ internal sealed partial class TimeColumnarStore : IDisposable
     {
         if (!Engine.IsRegistered(id))
         {
-            return Result.Error<int>(TimeErrors.NotFound($"Series {id.Value} is not registered."));
+            return Result.Error<int>(Unregistered(id));
         }
 
         bool Doomed(SamplePoint p) => p.TimestampUnixNanos >= fromInclusive && p.TimestampUnixNanos < toExclusive;
@@ -340,6 +339,8 @@ internal sealed partial class TimeColumnarStore : IDisposable
 
         return new Pin(this, fileName);
     }
+
+    private static IError Unregistered(SeriesId id) => TimeErrors.NotFound($"Series {id.Value} is not registered.");
 
     public void Dispose() => (_objects as IDisposable)?.Dispose();
 }

@@ -144,8 +144,7 @@ internal sealed class TimeWal
             w.Write(rows.Length);
             foreach (SamplePoint sample in rows)
             {
-                w.Write(sample.TimestampUnixNanos);
-                w.Write(sample.Value);
+                TimeRecordCodec.WriteSample(w, sample);
             }
         });
     }
@@ -166,7 +165,7 @@ internal sealed class TimeWal
         SamplePoint[] rows = new SamplePoint[reader.ReadInt32()];
         for (int i = 0; i < rows.Length; i++)
         {
-            rows[i] = new SamplePoint(reader.ReadInt64(), reader.ReadDouble());
+            rows[i] = TimeRecordCodec.ReadSample(reader);
         }
 
         return (id, rows);
