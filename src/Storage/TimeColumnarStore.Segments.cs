@@ -18,7 +18,7 @@ internal sealed partial class TimeColumnarStore
                 toExclusive,
                 includeMax,
                 s => s.Samples!,
-                Engine.ActiveSamples.GetValueOrDefault(id.Value) ?? [],
+                (from, last) => Seek(Engine.ActiveSamples.GetValueOrDefault(id.Value) ?? [], from, last, p => p.TimestampUnixNanos),
                 p => p.TimestampUnixNanos)
             : Result.Error<List<SamplePoint>>(Unregistered(id));
 
@@ -50,7 +50,8 @@ internal sealed partial class TimeColumnarStore
             toExclusive,
             includeMax,
             s => s.Events!,
-            Engine.ActiveEvents(tableId),
+            // Active events are kept in arrival order, so they are scanned.
+            (from, last) => Engine.ActiveEvents(tableId).Where(e => e.TimestampUnixNanos >= from && e.TimestampUnixNanos <= last),
             e => e.TimestampUnixNanos);
     }
 
@@ -66,7 +67,7 @@ internal sealed partial class TimeColumnarStore
         long to,
         bool includeMax,
         Func<Segment, List<T>> rowsOf,
-        IEnumerable<T> active,
+        Func<long, long, IEnumerable<T>> activeIn,
         Func<T, long> timestamp)
     {
         if (limit < 1)
@@ -88,11 +89,38 @@ internal sealed partial class TimeColumnarStore
                 return Result.Error<List<T>>(err!);
             }
 
-            all.AddRange(rowsOf(rows).Where(r => timestamp(r) >= from && timestamp(r) <= last));
+            all.AddRange(Seek(rowsOf(rows), from, last, timestamp));
         }
 
-        all.AddRange(active.Where(r => timestamp(r) >= from && timestamp(r) <= last));
+        all.AddRange(activeIn(from, last));
         return Result.Success(all);
+    }
+
+    /// <summary>
+    /// The rows in [from, last] of a list kept in timestamp order: a binary search finds the first,
+    /// and the walk stops after the last.
+    /// </summary>
+    private static IEnumerable<T> Seek<T>(IReadOnlyList<T> rows, long from, long last, Func<T, long> timestamp)
+    {
+        int low = 0;
+        int high = rows.Count;
+        while (low < high)
+        {
+            int middle = low + ((high - low) / 2);
+            if (timestamp(rows[middle]) < from)
+            {
+                low = middle + 1;
+            }
+            else
+            {
+                high = middle;
+            }
+        }
+
+        for (int i = low; i < rows.Count && timestamp(rows[i]) <= last; i++)
+        {
+            yield return rows[i];
+        }
     }
 
     private IEnumerable<Segment> Catalog(TimeSegmentKind kind) => _segments.Where(s => s.Entry.Kind == kind);
@@ -147,8 +175,8 @@ internal sealed partial class TimeColumnarStore
         Catalog(TimeSegmentKind.Samples).Any(s =>
             s.Entry.Owner == id.Value && s.Entry.MinTimestamp <= timestamp && s.Entry.MaxTimestamp >= timestamp &&
             Rows(s).IsSuccess(out Segment? rows, out _) &&
-            rows.Samples!.Any(p => p.TimestampUnixNanos == timestamp &&
-                                   BitConverter.DoubleToInt64Bits(p.Value) == BitConverter.DoubleToInt64Bits(value)));
+            Seek(rows.Samples!, timestamp, timestamp, p => p.TimestampUnixNanos)
+                .Any(p => BitConverter.DoubleToInt64Bits(p.Value) == BitConverter.DoubleToInt64Bits(value)));
 
     private Result SealOverBudget() =>
         !Replaying && Engine.ActivePayloadBytes > _partitionBudgetBytes ? Seal(full: false) : Result.Success();

@@ -54,6 +54,13 @@ public class DatabaseTests
         Assert.Equal(TimeErrorKind.Argument, db.TryQueryRange(id, 0, 100, 0).Fails());
         Assert.Empty(db.TryQueryRange(id, 100, 100, 10).Ok());
         Assert.Null(db.TryLast(db.TryRegisterSeries(new SeriesKey("empty")).Ok()).Ok());
+
+        // Range ends between rows and on runs of equal timestamps, over sealed and active rows alike.
+        db.TryCheckpoint().Ok();
+        db.TryAppendBatch(id, [new(20, 4), new(25, 5), new(40, 6)]).Ok();
+        Assert.Equal([new(20, 2), new(20, 2.5), new(20, 4), new(25, 5)], db.TryQueryRange(id, 20, 26, 10).Ok());
+        Assert.Equal([new SamplePoint(10, 1)], db.TryQueryRange(id, 5, 20, 10).Ok());
+        Assert.Equal([new(25, 5), new(30, 3)], db.TryQueryRange(id, 21, 39, 10).Ok());
     }
 
     [Fact]
