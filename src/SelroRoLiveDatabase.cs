@@ -728,15 +728,20 @@ public sealed class SelroRoLiveDatabase : ISelroRoDatabase, IDisposable, ISelroR
 
     public void Dispose()
     {
-        // A second Dispose does nothing. The flag is set before the store is disposed, so later
-        // calls throw ObjectDisposedException.
-        if (_disposed)
+        // A second Dispose does nothing. The lock waits for an operation in progress to leave the
+        // store. The flag is set before the store is disposed, so later calls throw
+        // ObjectDisposedException.
+        lock (_gate)
         {
-            return;
+            if (_disposed)
+            {
+                return;
+            }
+
+            _disposed = true;
+            _store.Dispose();
         }
 
-        _disposed = true;
-        _store.Dispose();
         GC.SuppressFinalize(this);
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Immutable;
 using LorrovexWire;
+using Robotico.Result;
 using SelroRo.Backup;
 using static SelroRo.Tests.Check;
 
@@ -18,6 +19,21 @@ public class DatabaseTests
         Assert.Throws<ObjectDisposedException>(() => db.TryCheckpoint());
         Assert.Equal(TimeErrorKind.FileExists, SelroRoLiveDatabaseFactory.TryCreateLive(new SelroRoCreateLiveOptions(t.Path)).Fails());
         t.Open().Dispose();
+
+        // Dispose waits for an operation that holds the lock: here a checkpoint held in its flush.
+        using ManualResetEventSlim flushing = new(), release = new();
+        SelroRoLiveDatabase busy = t.Open(new SelroRoOpenLiveOptions(t.Path)
+        {
+            DurableFlush = _ => { flushing.Set(); release.Wait(); return Result.Success(); },
+        });
+        busy.TryAppend(busy.TryRegisterSeries(new SeriesKey("cpu")).Ok(), 1, 1).Ok();
+        Task<Result> checkpoint = Task.Factory.StartNew(busy.TryCheckpoint, TaskCreationOptions.LongRunning);
+        flushing.Wait();
+        Task disposing = Task.Factory.StartNew(busy.Dispose, TaskCreationOptions.LongRunning);
+        Assert.False(disposing.Wait(200));
+        release.Set();
+        checkpoint.Result.Ok();
+        disposing.Wait();
     }
 
     [Fact]
