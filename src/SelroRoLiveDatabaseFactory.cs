@@ -30,10 +30,10 @@ public static class SelroRoLiveDatabaseFactory
             // The empty primary is written before the WAL is truncated; any stale WAL at that path
             // is cleared so replay starts from nothing.
             files.WriteAllBytesAtomic(options.DatabaseFilePath, TimePrimaryCodec.EncodeEmpty());
-            var tr = TimeWal.Truncate(files, walPath);
-            if (tr.IsError(out var le))
+            var truncate = TimeWal.Truncate(files, walPath);
+            if (truncate.IsError(out var truncateErr))
             {
-                return Result.Error<SelroRoLiveDatabase>(le!);
+                return Result.Error<SelroRoLiveDatabase>(truncateErr!);
             }
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -91,8 +91,8 @@ public static class SelroRoLiveDatabaseFactory
         TimeColumnarStore? store = null;
         try
         {
-            var pr = DecodePrimary(files, options.DatabaseFilePath);
-            if (pr.IsSuccess(out var state, out var perr))
+            var decoded = DecodePrimary(files, options.DatabaseFilePath);
+            if (decoded.IsSuccess(out var state, out var primaryErr))
             {
                 // The engine must hold the decoded primary state before the store is built on it,
                 // because replayed WAL frames are applied on top of that state.
@@ -125,10 +125,10 @@ public static class SelroRoLiveDatabaseFactory
 
                 // On a replay error the store is disposed here; it now owns the object tier, so
                 // Release is not called separately.
-                if (replay.IsError(out var rerr))
+                if (replay.IsError(out var replayErr))
                 {
                     store.Dispose();
-                    return Result.Error<SelroRoLiveDatabase>(rerr!);
+                    return Result.Error<SelroRoLiveDatabase>(replayErr!);
                 }
 
                 // If opening after replay fails, the store is disposed but the failed result is
@@ -145,7 +145,7 @@ public static class SelroRoLiveDatabaseFactory
             // The primary did not decode, so no store exists yet; the resolved tier is released
             // directly to avoid leaking it.
             Release(objects);
-            return Result.Error<SelroRoLiveDatabase>(perr!);
+            return Result.Error<SelroRoLiveDatabase>(primaryErr!);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -223,9 +223,9 @@ public static class SelroRoLiveDatabaseFactory
         // The WAL is opened for append only after replay and any unload succeed; a failure here
         // leaves the store to be disposed by the caller.
         var wal = TimeWal.OpenAppend(files, walPath);
-        if (!wal.IsSuccess(out var writer, out var werr))
+        if (!wal.IsSuccess(out var writer, out var walErr))
         {
-            return Result.Error<SelroRoLiveDatabase>(werr!);
+            return Result.Error<SelroRoLiveDatabase>(walErr!);
         }
 
         var live = new SelroRoLiveDatabase(
@@ -283,9 +283,9 @@ public static class SelroRoLiveDatabaseFactory
         }
 
         var manifestTry = TryReadBackupManifest(options.BackupRootPath, files);
-        if (!manifestTry.IsSuccess(out var manifest, out var merr))
+        if (!manifestTry.IsSuccess(out var manifest, out var manifestErr))
         {
-            return Result.Error<SelroRoLiveDatabase>(merr!);
+            return Result.Error<SelroRoLiveDatabase>(manifestErr!);
         }
 
         var backupPrimary = TimeBackupPaths.Combine(options.BackupRootPath, manifest!.PrimaryFileName);
@@ -352,8 +352,8 @@ public static class SelroRoLiveDatabaseFactory
     {
         // A primary that does not decode copies no segments here; the same bytes fail again in
         // TryOpenLive, which reports the error.
-        var pr = TimePrimaryCodec.Decode(primary);
-        if (!pr.IsSuccess(out var state, out _))
+        var decoded = TimePrimaryCodec.Decode(primary);
+        if (!decoded.IsSuccess(out var state, out _))
         {
             return;
         }
