@@ -70,5 +70,5 @@ public sealed class SelroRoCreateLiveOptions
     /// "db.mtim" yields "db.mtim.wal".
     /// </summary>
     public string ResolveWalPath() =>
-        string.IsNullOrWhiteSpace(WalFilePath) ? DatabaseFilePath + ".wal" : WalFilePath;
+        string.IsNullOrWhiteSpace(WalFilePath) ? DatabaseFilePath + TimePaths.DefaultWalSuffix : WalFilePath;
 }

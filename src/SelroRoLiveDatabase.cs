@@ -371,7 +371,7 @@ public sealed class SelroRoLiveDatabase : ISelroRoDatabase, IDisposable, ISelroR
                 _files.GetFileLengthBytes(_walPath),
                 _maxActiveSeries,
                 _store.PrimaryFormatVersion,
-                (ushort)3);
+                TimeWal.FormatVersion);
             return Result.Success(report);
         }
     }
@@ -623,9 +623,9 @@ public sealed class SelroRoLiveDatabase : ISelroRoDatabase, IDisposable, ISelroR
 
             try
             {
-                string manifestPath = TimeBackupPaths.Combine(backupRootPath, "backup.manifest");
-                string primaryDest = TimeBackupPaths.Combine(backupRootPath, "primary.mtim");
-                string walDest = TimeBackupPaths.Combine(backupRootPath, "primary.mtim.wal");
+                string manifestPath = TimeBackupPaths.Combine(backupRootPath, TimeBackupPaths.ManifestFileName);
+                string primaryDest = TimeBackupPaths.Combine(backupRootPath, TimeBackupPaths.PrimaryFileName);
+                string walDest = TimeBackupPaths.Combine(backupRootPath, TimeBackupPaths.WalFileName);
                 // The backup refuses an existing bundle rather than overwrite it; only the
                 // manifest and primary file are checked.
                 if (_files.FileExists(manifestPath) || _files.FileExists(primaryDest))
@@ -643,9 +643,9 @@ public sealed class SelroRoLiveDatabase : ISelroRoDatabase, IDisposable, ISelroR
                 _store.CopySegmentsToBackup(backupRootPath);
 
                 TimeBackupManifest manifest = new(
-                    (ushort)1,
-                    "primary.mtim",
-                    "primary.mtim.wal",
+                    TimeBackupManifestCodec.Version,
+                    TimeBackupPaths.PrimaryFileName,
+                    TimeBackupPaths.WalFileName,
                     LorrovexIeeeCrc32.Compute(primaryBytes),
                     LorrovexIeeeCrc32.Compute(walBytes),
                     DateTimeOffset.UtcNow.ToUnixTimeSeconds());

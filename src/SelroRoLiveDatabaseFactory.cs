@@ -251,7 +251,7 @@ public static class SelroRoLiveDatabaseFactory
         }
 
         var files = fileAccess ?? new PhysicalFileAccess();
-        var manifestPath = TimeBackupPaths.Combine(backupRootPath, "backup.manifest");
+        var manifestPath = TimeBackupPaths.Combine(backupRootPath, TimeBackupPaths.ManifestFileName);
         try
         {
             if (!files.FileExists(manifestPath))
@@ -412,7 +412,7 @@ public sealed class SelroRoOpenLiveOptions
         // Both option types fall back the same way; for example "data.tsdb" gives "data.tsdb.wal"
         // when WalFilePath is null, empty or whitespace.
         return string.IsNullOrWhiteSpace(WalFilePath)
-            ? DatabaseFilePath + ".wal"
+            ? DatabaseFilePath + TimePaths.DefaultWalSuffix
             : WalFilePath;
     }
 
@@ -456,7 +456,7 @@ public sealed class SelroRoRestoreLiveOptions
     public string ResolveWalPath()
     {
         return string.IsNullOrWhiteSpace(WalFilePath)
-            ? DatabaseFilePath + ".wal"
+            ? DatabaseFilePath + TimePaths.DefaultWalSuffix
             : WalFilePath;
     }
 }

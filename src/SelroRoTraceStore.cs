@@ -229,12 +229,12 @@ public sealed class SelroRoTraceStore : ISelroRoTraceStore
 
         // Only kind values 0 to 5 and status values 0 to 2 are accepted. Each is stored as one
         // byte, so the bound keeps the cast to byte lossless.
-        if ((int)span.Kind > 5)
+        if (span.Kind > SpanKind.Consumer)
         {
             return Result.Error(TimeErrors.Argument( $"Unknown SpanKind value {(byte)span.Kind}."));
         }
 
-        if ((int)span.Status > 2)
+        if (span.Status > SpanStatus.Error)
         {
             return Result.Error(TimeErrors.Argument( $"Unknown SpanStatus value {(byte)span.Status}."));
         }

@@ -19,7 +19,7 @@ namespace SelroRo.Backup;
 internal static class TimeBackupManifestCodec
 {
     private const uint Magic = 0x4D54_424BU; // "MTBK" as hex digits.
-    private const ushort Version = 1;
+    public const ushort Version = 1;
     private const int CrcByteLength = sizeof(uint);
 
     public static byte[] Encode(TimeBackupManifest manifest)
