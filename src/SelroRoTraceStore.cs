@@ -58,9 +58,9 @@ public sealed class SelroRoTraceStore : ISelroRoTraceStore
 
         Result spanOk = ValidateSpan(span);
 
-        if (spanOk.IsError(out IError? sErr))
+        if (spanOk.IsError(out IError? spanErr))
         {
-            return Result.Error<ulong>(sErr);
+            return Result.Error<ulong>(spanErr);
         }
 
         ImmutableArray<LorrovexCellValue> cells = MapCells(span);
@@ -78,7 +78,8 @@ public sealed class SelroRoTraceStore : ISelroRoTraceStore
             return Result.Success();
         }
 
-        ValueTuple<long, ImmutableArray<LorrovexCellValue>>[] rows = new ValueTuple<long, ImmutableArray<LorrovexCellValue>>[spans.Length];
+        (long TimestampUnixNanos, ImmutableArray<LorrovexCellValue> Cells)[] rows =
+            new (long, ImmutableArray<LorrovexCellValue>)[spans.Length];
 
         // Every span is validated and mapped before the single batch append. The first invalid
         // span therefore fails the whole call and nothing from the batch is written here. A null
@@ -100,7 +101,7 @@ public sealed class SelroRoTraceStore : ISelroRoTraceStore
             }
 
             // Each row's timestamp is the span start time, matching the single-span append.
-            rows[index] = (Item1: span.StartTimeUnixNanos, Item2: MapCells(span));
+            rows[index] = (span.StartTimeUnixNanos, MapCells(span));
         }
 
         return _events.TryAppendEventBatch(tableId.AsEventTableId(), rows);
@@ -123,10 +124,10 @@ public sealed class SelroRoTraceStore : ISelroRoTraceStore
             return Result.Error<IReadOnlyList<TraceSpanRecord>>(TimeErrors.Argument("Query limit must be > 0."));
         }
 
-        EventTableId eventId = tableId.AsEventTableId();
+        EventTableId eventTableId = tableId.AsEventTableId();
         // Ordinal 0 is the TraceId cell. Compact applies the same trimming used when the cell was
         // written, so " abc " finds spans stored as "abc".
-        Result<IReadOnlyList<WideEventRecord>> lookup = _events.TryLookupInverted(eventId, 0, Compact(traceId), limit);
+        Result<IReadOnlyList<WideEventRecord>> lookup = _events.TryLookupInverted(eventTableId, 0, Compact(traceId), limit);
 
         return MapLookup(lookup);
     }
@@ -155,11 +156,11 @@ public sealed class SelroRoTraceStore : ISelroRoTraceStore
             return Result.Success<IReadOnlyList<TraceSpanRecord>>(Array.Empty<TraceSpanRecord>());
         }
 
-        EventTableId eventId = tableId.AsEventTableId();
+        EventTableId eventTableId = tableId.AsEventTableId();
         // Ordinal 4 is the ServiceName cell. The window is passed to the event store, which
         // restricts matches by event timestamp, that is, by span start time.
         Result<IReadOnlyList<WideEventRecord>> lookup = _events.TryLookupInvertedInTimeRange(
-            eventId,
+            eventTableId,
             4,
             Compact(serviceName),
             fromInclusive,
@@ -188,9 +189,9 @@ public sealed class SelroRoTraceStore : ISelroRoTraceStore
             return Result.Error<IReadOnlyList<TraceSpanRecord>>(TimeErrors.Argument("Query limit must be > 0."));
         }
 
-        EventTableId eventId = tableId.AsEventTableId();
+        EventTableId eventTableId = tableId.AsEventTableId();
         // Ordinal 2 is the ParentSpanId cell. Trim gives the same key Compact produced on write.
-        Result<IReadOnlyList<WideEventRecord>> lookup = _events.TryLookupInverted(eventId, 2, parentSpanId.Trim(), limit);
+        Result<IReadOnlyList<WideEventRecord>> lookup = _events.TryLookupInverted(eventTableId, 2, parentSpanId.Trim(), limit);
 
         return MapLookup(lookup);
     }
