@@ -392,12 +392,11 @@ public sealed class SelroRoLiveDatabase : ISelroRoDatabase, IDisposable, ISelroR
         ArgumentNullException.ThrowIfNull(schema);
         ObjectDisposedException.ThrowIf(_disposed, this);
 
-        EventTableId existingId = default;
         lock (_gate)
         {
             // Registration is looked up by table name only, so a second schema with an existing
             // name returns the first table's id unchanged.
-            if (_engine.TryGetEventTableId(schema.TableName, out existingId))
+            if (_engine.TryGetEventTableId(schema.TableName, out EventTableId existingId))
             {
                 return Result.Success(existingId);
             }

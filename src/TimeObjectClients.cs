@@ -1,6 +1,7 @@
 using System;
 using Robotico.Result;
 using Robotico.Result.Errors;
+using SelroRo.Storage;
 
 namespace SelroRo;
 
@@ -11,7 +12,7 @@ internal static class TimeObjectClients
     /// (bucket name, credentials) is returned as an error rather than thrown,
     /// so an operator misconfiguration is reported through the result type.
     /// </summary>
-    public static Result<SelroRo.Storage.ITimeSegmentStore> Create(TimeObjectTierOptions options)
+    public static Result<ITimeSegmentStore> Create(TimeObjectTierOptions options)
     {
         ArgumentNullException.ThrowIfNull(options);
 
@@ -19,7 +20,7 @@ internal static class TimeObjectClients
         // checks can assume it is present.
         if (string.IsNullOrWhiteSpace(options.Bucket))
         {
-            return Result.Error<SelroRo.Storage.ITimeSegmentStore>(TimeErrors.Io("Object tier bucket is required."));
+            return Result.Error<ITimeSegmentStore>(TimeErrors.Io("Object tier bucket is required."));
         }
 
         switch (options.Provider)
@@ -31,26 +32,26 @@ internal static class TimeObjectClients
             case TimeObjectProvider.Gcs:
                 // GCS gets no credential check here. A missing BearerToken is handed to the store
                 // as null.
-                return Result.Success<SelroRo.Storage.ITimeSegmentStore>(new SelroRo.Storage.GcsTimeSegmentStore(
+                return Result.Success<ITimeSegmentStore>(new GcsTimeSegmentStore(
                     options.ServiceUri,
                     options.Bucket,
                     options.BearerToken));
             // Also reached for an unset provider (0), since the enum values start at 1.
             default:
-                return Result.Error<SelroRo.Storage.ITimeSegmentStore>(TimeErrors.Io("Object tier provider is not supported."));
+                return Result.Error<ITimeSegmentStore>(TimeErrors.Io("Object tier provider is not supported."));
         }
     }
 
-    private static Result<SelroRo.Storage.ITimeSegmentStore> CreateS3(TimeObjectTierOptions options)
+    private static Result<ITimeSegmentStore> CreateS3(TimeObjectTierOptions options)
     {
         // Both the key id and the secret are required. A whitespace-only value counts as missing.
         if (string.IsNullOrWhiteSpace(options.AccessKeyId) || string.IsNullOrWhiteSpace(options.SecretAccessKey))
         {
-            return Result.Error<SelroRo.Storage.ITimeSegmentStore>(
+            return Result.Error<ITimeSegmentStore>(
                 TimeErrors.Io("S3 object tier requires an access key and a secret."));
         }
 
-        return Result.Success<SelroRo.Storage.ITimeSegmentStore>(new SelroRo.Storage.S3TimeSegmentStore(
+        return Result.Success<ITimeSegmentStore>(new S3TimeSegmentStore(
             options.ServiceUri,
             options.Bucket,
             string.IsNullOrWhiteSpace(options.Region) ? "us-east-1" : options.Region,
@@ -58,16 +59,16 @@ internal static class TimeObjectClients
             options.SecretAccessKey));
     }
 
-    private static Result<SelroRo.Storage.ITimeSegmentStore> CreateAzure(TimeObjectTierOptions options)
+    private static Result<ITimeSegmentStore> CreateAzure(TimeObjectTierOptions options)
     {
         // Both the account name and the key must be non-blank, or the client is not built.
         if (string.IsNullOrWhiteSpace(options.AccountName) || string.IsNullOrWhiteSpace(options.AccountKey))
         {
-            return Result.Error<SelroRo.Storage.ITimeSegmentStore>(
+            return Result.Error<ITimeSegmentStore>(
                 TimeErrors.Io("Azure Blob object tier requires an account name and a key."));
         }
 
-        return Result.Success<SelroRo.Storage.ITimeSegmentStore>(new SelroRo.Storage.AzureBlobTimeSegmentStore(
+        return Result.Success<ITimeSegmentStore>(new AzureBlobTimeSegmentStore(
             options.ServiceUri,
             options.Bucket,
             options.AccountName,
